@@ -71,7 +71,15 @@ namespace HearthLayer.Setup
 
                 while (!process.HasExited)
                 {
-                    await Task.Delay(120, cancel);
+                    try { await Task.Delay(120, cancel); }
+                    catch (OperationCanceledException)
+                    {
+                        // A cancelled install stops the silent installer too, and waits for it to
+                        // exit, so the finally block can delete the folder its exe runs from.
+                        if (!process.HasExited) process.Kill();
+                        process.WaitForExit();
+                        throw;
+                    }
                     long size = DirectorySize(installDir);
                     minSeen = minSeen is null ? size : Math.Min(minSeen.Value, size);
                     if (expected > 0)
