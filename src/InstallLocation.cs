@@ -8,7 +8,7 @@ namespace HearthLayer.Setup
 	internal static class InstallLocation
 	{
 		private const string ProductName = "HearthLayer";
-		private const string UninstallName = "Uninstall HearthLayer.exe";
+		internal const string UninstallName = "Uninstall HearthLayer.exe";
 
 		/// <summary>The installed copy's folder, or null when there is none.</summary>
 		public static string? Find()

@@ -12,7 +12,6 @@ namespace HearthLayer.Setup
     /// <summary>Runs the installed NSIS uninstaller, for Setup's own uninstall and for calls forwarded to it.</summary>
     internal static class Uninstaller
     {
-        private const string UninstallName = "Uninstall HearthLayer.exe";
         // Carries the install folder to a copy relaunched from %TEMP%.
         private const string InstallDirFlag = "--install-dir";
 
@@ -29,7 +28,7 @@ namespace HearthLayer.Setup
         public static int RunPassThrough(string[] args)
         {
             string? dir = InstallDirFromArgs(args) ?? FindInstallDir();
-            string? uninstaller = dir == null ? null : Path.Combine(dir, UninstallName);
+            string? uninstaller = dir == null ? null : Path.Combine(dir, InstallLocation.UninstallName);
             if (uninstaller == null || !File.Exists(uninstaller))
             {
                 Log("pass-through: no uninstaller");
@@ -101,7 +100,7 @@ namespace HearthLayer.Setup
         /// <summary>Runs the uninstaller silently in place and reports the share of the folder removed, 0 to 100.</summary>
         public static async Task RunAsync(string dir, IProgress<double> progress, CancellationToken cancel)
         {
-            string uninstaller = Path.Combine(dir, UninstallName);
+            string uninstaller = Path.Combine(dir, InstallLocation.UninstallName);
             if (!File.Exists(uninstaller))
                 throw new InvalidOperationException(Strings.UninstallerMissing);
 
