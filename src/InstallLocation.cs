@@ -34,8 +34,8 @@ namespace HearthLayer.Setup
 
 			   // The per-user key has the same name as the uninstall subkey.
 			   using (var user = Registry.CurrentUser.OpenSubKey(@"Software\" + subkey))
-				if (Existing(user?.GetValue("InstallLocation") as string) is { } user2)
-						return user2;
+				if (Existing(user?.GetValue("InstallLocation") as string) is { } fromUserKey)
+						return fromUserKey;
 
 			   if (entry.GetValue("QuietUninstallString") is not string quiet)
 			     continue;
